@@ -1,4 +1,4 @@
-using System.Net; using System.Security.Cryptography; using System.Text; using System.Text.Json; using AlleNo.Server; using AlleNo.Server.Stubs; using Xunit;
+using System.Net; using System.Security.Cryptography; using System.Text; using System.Text.Json; using AlleNo.Server.Stubs; using Xunit;
 namespace AlleNo.Server.Tests;
 public class ServerTests{const string Key="ps_pk_0123456789abcdef0123456789abcdef0123456789abcdef";const string Secret="test-api-secret-0001";const string Project="3f2b8c1e-9a4d-4e6f-8b7a-1c2d3e4f5a6b";
  sealed class FixedReply(string body):HttpMessageHandler{protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,CancellationToken cancellationToken)=>Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK){Content=new StringContent(body)});}
