@@ -17,7 +17,7 @@ public static class Protocol{static readonly Regex Id=new("^[a-f0-9]{8}-(?:[a-f0
  /// lowercase hex SHA-256 of the body, and idempotency key. An empty body still hashes, and a
  /// missing key leaves an empty last line, so both sides must build it identically.
  /// </summary>
- public static string SignRequest(string secret,string timestamp,string nonce,string method,string path,byte[] rawBody,string idempotencyKey=""){var body=Convert.ToHexString(SHA256.HashData(rawBody)).ToLowerInvariant();var canonical=string.Join("\n",timestamp,nonce,method.ToUpperInvariant(),path,body,idempotencyKey);return Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret),Encoding.UTF8.GetBytes(canonical))).ToLowerInvariant();}
+ public static string SignRequest(string secret,string timestamp,string nonce,string method,string path,byte[] rawBody,string idempotencyKey=""){var bodyHash=Convert.ToHexString(SHA256.HashData(rawBody)).ToLowerInvariant();var canonical=string.Join("\n",timestamp,nonce,method.ToUpperInvariant(),path,bodyHash,idempotencyKey);return Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret),Encoding.UTF8.GetBytes(canonical))).ToLowerInvariant();}
  public static string Text(JsonElement value,string key)=>value.TryGetProperty(key,out var item)&&item.ValueKind==JsonValueKind.String?item.GetString()!:"";
  /// <summary>
  /// Rejects before any HMAC work: body over 128 KiB, secret under 16 chars, timestamp not exactly
