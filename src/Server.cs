@@ -1,4 +1,4 @@
-using System.Net.Http.Headers; using System.Net; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions;
+using System.Net.Http.Headers; using System.Security.Cryptography; using System.Text; using System.Text.Json; using System.Text.RegularExpressions;
 namespace AlleNo.Server;
 public sealed class AlleNoException:Exception{public AlleNoException(string message):base(message){}}
 /// <summary>
@@ -39,7 +39,7 @@ public sealed class Client:IDisposable{readonly string key;readonly string secre
  /// would send the signed headers to another host. The key must be "ps_pk_" plus 48 lowercase hex
  /// characters.
  /// </summary>
- public Client(string apiKey,string apiSecret,HttpMessageHandler? handler=null){if(!Regex.IsMatch(apiKey,"^ps_pk_[a-f0-9]{48}$")||apiSecret.Length<16)throw new AlleNoException("Configure project credentials.");key=apiKey;secret=apiSecret;handler??= new HttpClientHandler{AllowAutoRedirect=false};if(handler is HttpClientHandler native)native.AllowAutoRedirect=false;http=new HttpClient(handler!){Timeout=TimeSpan.FromSeconds(25)};}
+ public Client(string apiKey,string apiSecret,HttpMessageHandler? handler=null){if(!Regex.IsMatch(apiKey,"^ps_pk_[a-f0-9]{48}$")||apiSecret.Length<16)throw new AlleNoException("Configure project credentials.");key=apiKey;secret=apiSecret;handler??= new HttpClientHandler{AllowAutoRedirect=false};if(handler is HttpClientHandler native)native.AllowAutoRedirect=false;http=new HttpClient(handler){Timeout=TimeSpan.FromSeconds(25)};}
  /// <summary>
  /// A linked 25-second deadline also bounds reading the body, which the HttpClient timeout stops
  /// covering once ResponseHeadersRead returns headers. The body is capped at 262144 bytes while
